@@ -1,8 +1,6 @@
 using ClosedXML.Excel;
-using BelvoRo.Helper;
 using BelvoRo.Models;
-using BelvoRo.Models.Response;
-using BelvoRo.Models.ViewModels;
+using static BelvoRo.Models.Response;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

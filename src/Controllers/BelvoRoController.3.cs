@@ -1,6 +1,6 @@
 using BelvoRo.Models;
-using BelvoRo.Models.Registration;
-using BelvoRo.Models.Response;
+using static BelvoRo.Models.Registration;
+using static BelvoRo.Models.Response;
 using System;
 using System.Data;
 using System.Data.SqlClient;

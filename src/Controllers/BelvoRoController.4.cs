@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using BelvoRo.Models.Registration;
+using static BelvoRo.Models.Registration;
 using Microsoft.AspNetCore.Mvc;
 namespace BelvoRo.Controllers
 {

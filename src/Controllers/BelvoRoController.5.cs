@@ -1,15 +1,12 @@
-using Azure.Core;
 using DinkToPdf;
 using BelvoRo.Models;
-using BelvoRo.Models.Registration;
-using BelvoRo.Models.Response;
+using static BelvoRo.Models.Registration;
+using static BelvoRo.Models.Response;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
-using Microsoft.IdentityModel.Logging;
-using Microsoft.IdentityModel.Tokens;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Data;
@@ -21,19 +18,13 @@ using System.Text;
 using System.Text.Json;
 using msgResponse = Microsoft.SqlServer.Server;
 using responseObj = BelvoRo.Models.Response.PaySecureCustomerResponse;
-using globalprotection = BelvoRo.Models.Registration.GlobalProtection;
-using globalprotectionresponse = BelvoRo.Models.Response.GlobalProtection;
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.StaticFiles;
-using JaltaRaIndiaAPI.Filters;
 using System.Net.Http.Json;
-using JaltaRaIndiaAPI.Repositories;
 using System.Data.Common;
-using JaltaRaIndiaAPI.Models;
 using System.Data.SqlClient;
 using Newtonsoft.Json.Bson;
 using System.Security.Cryptography;
-using BelvoRo.FilterConfig;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 namespace BelvoRo.Controllers
@@ -734,11 +725,11 @@ WHERE TxnId = @TxnId";
         {
             var details = await GetPolicyHolderDetailsAsync(userId);
 
-            if (string.IsNullOrWhiteSpace(details.PolicyNumber))
+            if (string.IsNullOrWhiteSpace(details.UserId))
                 return;
 
-            string fullName = details.FullName;
-            string email = details.Email;
+            string fullName = details.Name;
+            string email = details.EmailId;
 
             string pdfSubject = "Payment Confirmed & Enrollment Successful – Meridian Care Global Doctor-on-Call";
 

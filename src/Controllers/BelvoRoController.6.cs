@@ -1,13 +1,7 @@
 using BelvoRo.Models;
-using BelvoRo.Models.Policy;
-using BelvoRo.Models.Quote;
-using BelvoRo.Models.Registration;
-using BelvoRo.Models.Response;
-using BelvoRo.Models.User;
+using static BelvoRo.Models.Registration;
+using static BelvoRo.Models.Response;
 using BelvoRo.Services;
-using BelvoRo.Services.Policy;
-using BelvoRo.Services.Quote;
-using BelvoRo.Services.Registration;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;

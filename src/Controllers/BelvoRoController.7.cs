@@ -1,5 +1,5 @@
 using ClosedXML.Excel;
-using BelvoRo.Models.Registration;
+using static BelvoRo.Models.Registration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;

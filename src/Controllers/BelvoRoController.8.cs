@@ -1,4 +1,4 @@
-using BelvoRo.Models.Registration;
+using static BelvoRo.Models.Registration;
 using BelvoRo.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;

@@ -12,8 +12,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using BelvoRo.Models.Files;
-using BelvoRo.Models.Registration;
+using static BelvoRo.Models.Registration;
 using BelvoRo.Services;
 using System.ComponentModel.DataAnnotations;
 
@@ -263,6 +262,37 @@ namespace BelvoRo.Controllers
             }
 
             return Redirect("https://cyberprotection.example/paymentFailure");
+        }
+
+        [HttpPost]
+        [Microsoft.AspNetCore.Mvc.Route("PaymentSuccess")]
+        [EnableCors("AllowAll")]
+        public async Task<IActionResult> PaymentSuccess([FromForm] PaymentGatewayResponse pgResponse)
+        {
+            UserPaymentDetails userDetails;
+
+            try
+            {
+                userDetails = this.SavePaymentData(pgResponse);
+            }
+            catch (Exception ex)
+            {
+                return StatusCode(500, ex.Message);
+            }
+
+            if (userDetails != null)
+            {
+                try
+                {
+                    await HandleSuccessCommunicationAsync(userDetails.UserId);
+                }
+                catch (Exception commEx)
+                {
+                    _logger.LogError(commEx, "Payment successful but communication failed for TxnId {TxnId}", pgResponse.txnid);
+                }
+            }
+
+            return Redirect("https://cyberprotection.example/paymentSuccess");
         }
 
 

@@ -1,4 +1,4 @@
-using BelvoRo.Models.Registration;
+using static BelvoRo.Models.Registration;
 using DinkToPdf;
 using DinkToPdf.Contracts;
 using Microsoft.AspNetCore.Hosting;
