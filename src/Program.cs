@@ -15,7 +15,8 @@ internal class Program
 
         // Add services to the container.
 
-        builder.Services.AddControllers();
+        // The models leave their optional fields non-nullable: binding must not require them.
+        builder.Services.AddControllers(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
         // Learn more about configuring Swagger/OpenAPI at https://aka.ms/aspnetcore/swashbuckle
         builder.Services.AddEndpointsApiExplorer();
         builder.Services.AddSwaggerGen();

@@ -216,7 +216,9 @@ public sealed class Executor
                 statements = Catalog.SplitStatements((string)arguments[0].Value!);
                 for (int i = 2; i < arguments.Count; i++)
                 {
-                    var variable = new Variable(arguments[i].Value, arguments[i].Type);
+                    // A null sent as text (DBNull has no type of its own) lets PostgreSQL infer its type.
+                    var type = arguments[i].Value == null && arguments[i].Type == NpgsqlDbType.Text ? NpgsqlDbType.Unknown : arguments[i].Type;
+                    var variable = new Variable(arguments[i].Value, type);
                     _variables[arguments[i].Name.TrimStart('@')] = variable;
                     if (arguments[i].Output) outputs.Add(((ushort)i, arguments[i].Name, variable));
                 }
