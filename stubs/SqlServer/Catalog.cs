@@ -32,6 +32,12 @@ public sealed class Catalog
 
         await using var connection = new NpgsqlConnection(connectionString);
         await connection.OpenAsync();
+        // SQL Server converts text to the other types implicitly; SqlClient sends DBNull as text.
+        foreach (var target in new[] { "date", "timestamp", "numeric", "boolean", "integer", "bigint" })
+        {
+            await using var cast = new NpgsqlCommand($"CREATE CAST (text AS {target}) WITH INOUT AS ASSIGNMENT", connection);
+            await cast.ExecuteNonQueryAsync();
+        }
         foreach (var batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline))
         {
             var text = batch.Trim();
@@ -216,9 +222,7 @@ public sealed class Executor
                 statements = Catalog.SplitStatements((string)arguments[0].Value!);
                 for (int i = 2; i < arguments.Count; i++)
                 {
-                    // A null sent as text (DBNull has no type of its own) lets PostgreSQL infer its type.
-                    var type = arguments[i].Value == null && arguments[i].Type == NpgsqlDbType.Text ? NpgsqlDbType.Unknown : arguments[i].Type;
-                    var variable = new Variable(arguments[i].Value, type);
+                    var variable = new Variable(arguments[i].Value, arguments[i].Type);
                     _variables[arguments[i].Name.TrimStart('@')] = variable;
                     if (arguments[i].Output) outputs.Add(((ushort)i, arguments[i].Name, variable));
                 }
