@@ -81,13 +81,18 @@ public sealed class AppFixture : IDisposable
     public async Task<JsonElement> UserDetails(string userId) =>
         (await Json(await Post("GetUserDetails", new { userId }))).GetProperty("data");
 
-    /// <summary>Every message the mail stand-in received for the address, subjects decoded.</summary>
+    /// <summary>Every message the mail stand-in received for the address: its subject, and its text with base64 parts decoded.</summary>
     public List<(string Subject, string Raw)> Mails(string to) =>
         Directory.Exists(MailDir)
             ? Directory.GetFiles(MailDir).Select(File.ReadAllText)
                 .Where(raw => Regex.IsMatch(raw, $@"^To: .*{Regex.Escape(to)}", RegexOptions.Multiline))
-                .Select(raw => (Subject(raw), raw)).ToList()
+                .Select(raw => (Subject(raw), raw + Decoded(raw))).ToList()
             : new();
+
+    // Base64 parts of the message, decoded, so that a body sent in UTF-8 can be read.
+    private static string Decoded(string raw) => string.Concat(
+        Regex.Matches(raw, @"Content-Transfer-Encoding: base64\r?\n(?:.+\r?\n)*\r?\n([A-Za-z0-9+/=\r\n]+)")
+            .Select(m => Encoding.UTF8.GetString(Convert.FromBase64String(Regex.Replace(m.Groups[1].Value, @"\s", "")))));
 
     private static string Subject(string raw)
     {
