@@ -43,8 +43,9 @@ public sealed class TdsSession
                         Login(message.Payload, tokens);
                         break;
                     case 0x01:
+                        int start = SkipAllHeaders(message.Payload);
                         new Executor(_pg!, _catalog, tokens).RunBatch(
-                            Encoding.Unicode.GetString(message.Payload, SkipAllHeaders(message.Payload), message.Payload.Length - SkipAllHeaders(message.Payload)));
+                            Encoding.Unicode.GetString(message.Payload, start, message.Payload.Length - start));
                         break;
                     case 0x03:
                         Rpc(message.Payload, tokens);
