@@ -112,6 +112,14 @@ namespace BelvoRo.Controllers
                         });
                     }
                 }
+                if (pageNumber < 1 || pageSize < 1)
+                {
+                    return BadRequest(new
+                    {
+                        success = false,
+                        message = "Page number and page size must be greater than 0."
+                    });
+                }
                 var customers = new List<CustomerModelResp>();
                 using SqlConnection conn = new SqlConnection(_configuration.GetConnectionString("Connection"));
                 conn.Open();
@@ -238,6 +246,14 @@ namespace BelvoRo.Controllers
                             message = "From date cannot be greater than To date."
                         });
                     }
+                }
+                if (pageNumber < 1 || pageSize < 1)
+                {
+                    return BadRequest(new
+                    {
+                        success = false,
+                        message = "Page number and page size must be greater than 0."
+                    });
                 }
                 var customers = new List<CustomerModelResp>();
                 using SqlConnection conn = new SqlConnection(_configuration.GetConnectionString("Connection"));

@@ -167,8 +167,8 @@ namespace BelvoRo.Controllers
                 });
             }
 
-            if (request.Username == "admin@portal.example" &&
-                request.Password == "<ADMIN_PASSWORD>")
+            if (request.Username == _configuration["AdminLogin:Username"] &&
+                request.Password == _configuration["AdminLogin:Password"])
             {
                 return Ok(new
                 {
@@ -181,7 +181,7 @@ namespace BelvoRo.Controllers
                 message = "Invalid username or password"
             });
         }
-        public static async Task<string> sendEmail1(string email, string body, string subject, byte[] pdfBytes)
+        private async Task<string> sendEmail1(string email, string body, string subject, byte[] pdfBytes)
         {
             try
             {
@@ -221,7 +221,7 @@ namespace BelvoRo.Controllers
                             client.UseDefaultCredentials = false;
                             client.Credentials = new NetworkCredential(
                                 "notification@mailer.example",
-                                "<SMTP_PASSWORD>"
+                                _configuration["Smtp:Password"]
                             );
 
                             await client.SendMailAsync(mail);
@@ -237,11 +237,11 @@ namespace BelvoRo.Controllers
             }
         }
 
-        public static async Task sendEmail(string customerEmail, string body, string subject)
+        private async Task sendEmail(string customerEmail, string body, string subject)
         {
             try
             {
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.To.Add(customerEmail);
                 mail.From = new MailAddress("notification@mailer.example", "Notification Service", System.Text.Encoding.UTF8);
                 mail.Subject = subject;
@@ -257,7 +257,7 @@ namespace BelvoRo.Controllers
                     client.UseDefaultCredentials = false;
                     client.Credentials = new NetworkCredential(
                         "notification@mailer.example",
-                        "<SMTP_PASSWORD>"
+                        _configuration["Smtp:Password"]
                     );
                     client.DeliveryMethod = SmtpDeliveryMethod.Network;
 
@@ -360,7 +360,15 @@ Regards,
                 var customerEmail = request.RegisteredEmail;
                 if (!string.IsNullOrWhiteSpace(customerEmail))
                 {
-                    await sendEmail(customerEmail, body, subject);
+                    // The claim is saved already: a failed mail must not turn it into an error.
+                    try
+                    {
+                        await sendEmail(customerEmail, body, subject);
+                    }
+                    catch (Exception mailEx)
+                    {
+                        _logger.LogError(mailEx, "Claim {ClaimId} saved but its mail failed", claimId);
+                    }
                 }
 
                 return Ok(new

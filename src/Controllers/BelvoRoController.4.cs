@@ -150,6 +150,15 @@ namespace BelvoRo.Controllers
                 });
             }
 
+            if (pageSize < 1)
+            {
+                return BadRequest(new
+                {
+                    Success = false,
+                    Message = "Page size must be greater than 0."
+                });
+            }
+
             if (fromDate.HasValue && toDate.HasValue &&
                 fromDate.Value.Date > toDate.Value.Date)
             {

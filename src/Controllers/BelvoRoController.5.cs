@@ -102,8 +102,7 @@ namespace BelvoRo.Controllers
                 Console.WriteLine("BrandId: " + paySecureBrandId);
                 Console.WriteLine("Token exists: " + !string.IsNullOrWhiteSpace(paySecureToken));
                 Console.WriteLine("Content-Type: " + stringContent.Headers.ContentType?.ToString());
-                Console.WriteLine("JSON:");
-                Console.WriteLine(jsonBody);
+                Console.WriteLine("MerchantCustomerId: " + merchantCustomerId);
                 Console.WriteLine("======================================");
 
                 HttpResponseMessage response = await client.SendAsync(httpRequest);
@@ -445,7 +444,7 @@ namespace BelvoRo.Controllers
 
 
         [HttpPost("PayoutSession")]
-        public async Task<PurchaseSessionResponse> PayoutSession(PayoutSessionRequest request)
+        public async Task<ActionResult<PurchaseSessionResponse>> PayoutSession(PayoutSessionRequest request)
         {
             PurchaseSessionResponse responseObj = new PurchaseSessionResponse();
             try
@@ -473,13 +472,25 @@ namespace BelvoRo.Controllers
                     else
                     {
                         response.ReasonPhrase = result;
+                        return StatusCode((int)response.StatusCode, new
+                        {
+                            status = false,
+                            statusCode = (int)response.StatusCode,
+                            message = response.ReasonPhrase
+                        });
                     }
 
                 }
             }
 
-            catch (Exception)
+            catch (Exception ex)
             {
+                return StatusCode(500, new
+                {
+                    status = false,
+                    error = ex.Message,
+                    innerError = ex.InnerException?.Message
+                });
             }
 
             return responseObj;
@@ -589,6 +600,36 @@ WHERE TxnId = @TxnId";
                         txnId = merchantRef,
                         currentStatus = currentStatus
                     });
+                }
+
+                // The webhook is unsigned: act on it only when PaySecure itself holds this purchase,
+                // for this transaction, in this status.
+                using (HttpClient client = new HttpClient())
+                {
+                    client.DefaultRequestHeaders.Authorization =
+                        new AuthenticationHeaderValue("Bearer", _configuration["MyConfig:PaySecureToken"]);
+
+                    HttpResponseMessage purchaseResponse = await client.GetAsync(
+                        $"https://api.paysecure.net/api/v1/purchases/{Uri.EscapeDataString(purchaseId)}/");
+
+                    JObject purchase = purchaseResponse.IsSuccessStatusCode
+                        ? JObject.Parse(await purchaseResponse.Content.ReadAsStringAsync())
+                        : null;
+
+                    if (purchase == null ||
+                        (string)purchase.GetValue("merchantRef", StringComparison.OrdinalIgnoreCase) != merchantRef ||
+                        !string.Equals(
+                            (string)purchase.GetValue("status", StringComparison.OrdinalIgnoreCase),
+                            status?.Trim(),
+                            StringComparison.OrdinalIgnoreCase))
+                    {
+                        return BadRequest(new
+                        {
+                            status = false,
+                            message = "Webhook does not match the purchase held by PaySecure.",
+                            txnId = merchantRef
+                        });
+                    }
                 }
 
                 using (SqlConnection conn =
@@ -753,7 +794,7 @@ and your enrollment has been completed.
 <p>
 <b>• Program:</b> Meridian Care Global Doctor-on-Call<br/>
 <b>• Enrollment Status:</b> Confirmed<br/>
-<b>• Service Validity:</b> [Validity Period]<br/>
+<b>• Service Validity:</b> {details.CertificateStartDate} to {details.CertificateEndDate}<br/>
 <b>• Travel Consultation:</b> Up to 30 consecutive travel days, as per the
 applicable terms and conditions
 </p>

@@ -293,7 +293,7 @@ namespace BelvoRo.Controllers
                             return parsedDate;
                         }
 
-                        return null;
+                        throw new FormatException($"Invalid date '{value}' in column '{header}' at row {rowNumber}.");
                     }
 
                     var lastRow = worksheet.LastRowUsed();
@@ -522,7 +522,7 @@ namespace BelvoRo.Controllers
                             return parsedDate;
                         }
 
-                        return null;
+                        throw new FormatException($"Invalid date '{value}' in column '{header}' at row {rowNumber}.");
                     }
 
                     var lastRow = worksheet.LastRowUsed();

@@ -245,12 +245,29 @@ namespace BelvoRo.Controllers
             }
         }
 
+        // Easebuzz signs the form it posts back with the reverse sequence:
+        // salt|status|udf10|udf9|udf8|udf7|udf6|udf5|udf4|udf3|udf2|udf1|email|firstname|productinfo|amount|txnid|key
+        private bool IsEasebuzzResponseHashValid()
+        {
+            var form = Request.Form;
+            string udfs = string.Join("|", Enumerable.Range(1, 10).Reverse().Select(i => form["udf" + i].ToString()));
+            string hashString =
+                $"{_configuration["Easebuzz:Salt"]}|{form["status"]}|{udfs}|{form["email"]}|{form["firstname"]}|{form["productinfo"]}|{form["amount"]}|{form["txnid"]}|{_configuration["Easebuzz:Key"]}";
+
+            return string.Equals(GenerateSHA512(hashString), form["hash"].ToString(), StringComparison.OrdinalIgnoreCase);
+        }
+
         [HttpPost]
         [Microsoft.AspNetCore.Mvc.Route("PaymentFailure")]
         [EnableCors("AllowAll")]
         public IActionResult PaymentFailure([FromForm] PaymentGatewayResponseFailure pgResponse)
         {
             string pdfUrl = null;
+
+            if (!IsEasebuzzResponseHashValid())
+            {
+                return BadRequest("Payment response hash does not match.");
+            }
 
             try
             {
@@ -270,6 +287,11 @@ namespace BelvoRo.Controllers
         public async Task<IActionResult> PaymentSuccess([FromForm] PaymentGatewayResponse pgResponse)
         {
             UserPaymentDetails userDetails;
+
+            if (!IsEasebuzzResponseHashValid())
+            {
+                return BadRequest("Payment response hash does not match.");
+            }
 
             try
             {

@@ -1,6 +1,7 @@
 // Stand-in for the payment gateways, for this machine only: Easebuzz's initiateLink, PaySecure's
 // customers, sessions and purchases, and the payment-link gateway. Each answer is computed from the
-// request; nothing here ever marks a payment paid. HTTPS on 127.0.0.1:443.
+// request; a purchase is paid only when the customer's own pay call on its checkout page says so,
+// which a test makes itself. HTTPS on 127.0.0.1:443.
 // Usage: Gateways <certificate.pem> <key.pem>
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -16,6 +17,7 @@ var app = builder.Build();
 var config = app.Configuration;
 
 var sessions = new ConcurrentDictionary<string, string>();
+var purchases = new ConcurrentDictionary<string, (string? MerchantRef, string Status)>();
 var tokens = new ConcurrentDictionary<string, bool>();
 var links = new ConcurrentDictionary<string, string>();
 string NewId(string prefix) => prefix + Convert.ToHexString(RandomNumberGenerator.GetBytes(10)).ToLowerInvariant();
@@ -84,6 +86,7 @@ app.MapPost(config["PaySecure:SessionPath"]!, async (HttpRequest request) =>
     if (string.IsNullOrWhiteSpace(customerId)) return Results.BadRequest(new { message = "customerId is required." });
     var sessionId = NewId("ses_");
     sessions[sessionId] = NewId("pur_");
+    purchases[sessions[sessionId]] = (body!["merchantRef"]?.GetValue<string>(), "created");
     var now = Now();
     return Results.Json(new
     {
@@ -96,12 +99,22 @@ app.MapPost(config["PaySecure:SessionPath"]!, async (HttpRequest request) =>
     });
 });
 
-app.MapGet("/api/v1/purchases/{sessionId}/", (HttpRequest request, string sessionId) =>
+// A purchase, looked up by its session or by its own id.
+app.MapGet("/api/v1/purchases/{id}/", (HttpRequest request, string id) =>
 {
     if (!Authorized(request, false)) return Results.Unauthorized();
-    return sessions.TryGetValue(sessionId, out var purchaseId)
-        ? Results.Json(new { purchaseId, status = "created" })
+    var purchaseId = sessions.TryGetValue(id, out var ofSession) ? ofSession : id;
+    return purchases.TryGetValue(purchaseId, out var purchase)
+        ? Results.Json(new { purchaseId, merchantRef = purchase.MerchantRef, status = purchase.Status })
         : Results.NotFound(new { message = "Purchase not found." });
+});
+
+// The customer pays on the checkout page of a session.
+app.MapPost("/checkout/{sessionId}", (string sessionId) =>
+{
+    if (!sessions.TryGetValue(sessionId, out var purchaseId)) return Results.NotFound(new { message = "Session not found." });
+    purchases[purchaseId] = (purchases[purchaseId].MerchantRef, "paid");
+    return Results.Json(new { purchaseId, status = "paid" });
 });
 
 // ---------------- Payment-link gateway ----------------

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -73,10 +74,20 @@ public sealed class AppFixture : IDisposable
 
     /// <summary>Marks the customer paid through the Easebuzz success callback.</summary>
     public Task<HttpResponseMessage> PayThroughEasebuzz(string txnId, string addedOn = "2026-03-10 12:00:00") =>
-        Client.PostAsync(Api + "PaymentSuccess", new FormUrlEncodedContent(new Dictionary<string, string>
+        Client.PostAsync(Api + "PaymentSuccess", EasebuzzForm(new Dictionary<string, string>
         {
             ["txnid"] = txnId, ["status"] = "success", ["addedon"] = addedOn, ["amount"] = "499.50"
         }));
+
+    /// <summary>The form as Easebuzz posts it back: signed with its reverse hash under the test key and salt.</summary>
+    public static FormUrlEncodedContent EasebuzzForm(Dictionary<string, string> fields)
+    {
+        string F(string name) => fields.GetValueOrDefault(name, "");
+        var udfs = string.Join("|", Enumerable.Range(1, 10).Reverse().Select(i => F("udf" + i)));
+        fields["hash"] = Convert.ToHexString(SHA512.HashData(Encoding.UTF8.GetBytes(
+            $"TESTSALT456|{F("status")}|{udfs}|{F("email")}|{F("firstname")}|{F("productinfo")}|{F("amount")}|{F("txnid")}|TESTKEY123"))).ToLowerInvariant();
+        return new FormUrlEncodedContent(fields);
+    }
 
     public async Task<JsonElement> UserDetails(string userId) =>
         (await Json(await Post("GetUserDetails", new { userId }))).GetProperty("data");

@@ -53,6 +53,16 @@ public class ClaimTests
         Assert.Equal(idDocument, await _app.Client.GetByteArrayAsync(idLink.PathAndQuery));
         Assert.Equal(signature, await _app.Client.GetByteArrayAsync(signatureLink.PathAndQuery));
         Assert.Contains("GovernmentID", Uri.UnescapeDataString(idLink.Query));
+
+        // A mistyped address fails the mail, not the claim that is saved already.
+        using var mistyped = new MultipartFormDataContent
+        {
+            { new StringContent("ravi.example.com"), "RegisteredEmail" },
+            { new StringContent("Ravi Kumar"), "FullName" }
+        };
+        var saved = await _app.Client.PostAsync(AppFixture.Api + "submit", mistyped);
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        Assert.True((await _app.Json(saved)).GetProperty("data").GetProperty("claimId").GetInt64() > claimId);
     }
 
     private const System.Text.Json.JsonValueKind JsonValueKindNull = System.Text.Json.JsonValueKind.Null;

@@ -72,15 +72,24 @@ public class CustomerTests
         var mail = Assert.Single(_app.Mails(email));
         Assert.Contains("PolicyDocument.pdf", mail.Raw);
 
+        foreach (var (route, status) in new[] { ("PaymentFailure", "failure"), ("PaymentSuccess", "success") })
+        {
+            var forged = await _app.Client.PostAsync(AppFixture.Api + route, new FormUrlEncodedContent(
+                new Dictionary<string, string> { ["txnid"] = txnId, ["status"] = status, ["hash"] = "0" }));
+            Assert.Equal(HttpStatusCode.BadRequest, forged.StatusCode);
+        }
+        Assert.Equal("success", (await _app.UserDetails(userId)).GetProperty("paymentStatus").GetString());
+        Assert.Single(_app.Mails(email));
+
         var (otherId, otherTxn) = await _app.SaveCustomer(AppFixture.UniqueEmail("failed"));
-        var failure = await _app.Client.PostAsync(AppFixture.Api + "PaymentFailure", new FormUrlEncodedContent(
+        var failure = await _app.Client.PostAsync(AppFixture.Api + "PaymentFailure", AppFixture.EasebuzzForm(
             new Dictionary<string, string> { ["txnid"] = otherTxn, ["status"] = "failure", ["error_Message"] = "Declined" }));
         Assert.Equal("https://cyberprotection.example/paymentFailure", failure.Headers.Location?.ToString());
         var failed = await _app.UserDetails(otherId);
         Assert.Equal("failure", failed.GetProperty("paymentStatus").GetString());
         Assert.Equal("Declined", failed.GetProperty("paymentResponse").GetString());
 
-        var noTxn = await _app.Client.PostAsync(AppFixture.Api + "PaymentFailure", new FormUrlEncodedContent(
+        var noTxn = await _app.Client.PostAsync(AppFixture.Api + "PaymentFailure", AppFixture.EasebuzzForm(
             new Dictionary<string, string> { ["status"] = "failure" }));
         Assert.Equal(HttpStatusCode.InternalServerError, noTxn.StatusCode);
         Assert.Equal("TxnId is required to update payment status.", await noTxn.Content.ReadAsStringAsync());

@@ -33,6 +33,14 @@ public class PaySecureTests
             failure_redirect = "https://cyberprotection.example/paymentFailure"
         }));
 
+    // The customer pays on the gateway's checkout page; returns the purchase id.
+    private static async Task<string> PayAtCheckout(JsonElement session)
+    {
+        using var gateway = new HttpClient();
+        var paid = await gateway.PostAsync(session.GetProperty("sessionUrl").GetString(), null);
+        return JsonDocument.Parse(await paid.Content.ReadAsStringAsync()).RootElement.GetProperty("purchaseId").GetString()!;
+    }
+
     private Task<HttpResponseMessage> Webhook(string? purchaseId, string? merchantRef, long? paidAt) =>
         _app.Post("PaysecureWebhook", new
         {
@@ -62,6 +70,9 @@ public class PaySecureTests
         }));
         Assert.Equal(customerId, payout.GetProperty("customerId").GetString());
         Assert.NotEqual(sessionId, payout.GetProperty("sessionId").GetString());
+        var refused = await _app.Post("PayoutSession", new { currency = "USD", totalAmount = "5.00", type = "payout" });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.False((await _app.Json(refused)).GetProperty("status").GetBoolean());
 
         var check = await _app.Json(await _app.Get("CheckPayIn/" + sessionId));
         Assert.StartsWith("pur_", check.GetProperty("purchaseId").GetString());
@@ -76,12 +87,18 @@ public class PaySecureTests
     {
         var email = AppFixture.UniqueEmail("webhook");
         var (customerId, merchantRef) = await CreateCustomer(email, "BelvoRo");
-        await PurchaseSession(customerId, merchantRef);
+        var session = await PurchaseSession(customerId, merchantRef);
         var paidAt = new DateTimeOffset(2026, 6, 15, 10, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
-
-        Assert.Equal(HttpStatusCode.OK, (await Webhook("pur_1", merchantRef, paidAt)).StatusCode);
         var holder = (await _app.Json(await _app.Get("GetCustomers"))).GetProperty("data").EnumerateArray()
             .Single(c => c.GetProperty("emailId").GetString() == email);
+
+        // A message that says paid for a purchase the gateway does not hold is not acted on.
+        Assert.Equal(HttpStatusCode.BadRequest, (await Webhook("pur_1", merchantRef, paidAt)).StatusCode);
+        Assert.Equal("Pending", (await _app.UserDetails(holder.GetProperty("userId").GetString()!)).GetProperty("paymentStatus").GetString());
+        Assert.Empty(_app.Mails(email));
+
+        var purchaseId = await PayAtCheckout(session);
+        Assert.Equal(HttpStatusCode.OK, (await Webhook(purchaseId, merchantRef, paidAt)).StatusCode);
         var details = await _app.UserDetails(holder.GetProperty("userId").GetString()!);
         Assert.Equal("paid", details.GetProperty("paymentStatus").GetString());
         Assert.Equal("2026-06-15", details.GetProperty("certificateStartDate").GetString());
@@ -94,11 +111,11 @@ public class PaySecureTests
 
         var doctorEmail = AppFixture.UniqueEmail("doctor");
         var (doctorCustomer, doctorRef) = await CreateCustomer(doctorEmail, "Global Doctor-on-call");
-        await PurchaseSession(doctorCustomer, doctorRef);
-        await Webhook("pur_2", doctorRef, paidAt);
+        await Webhook(await PayAtCheckout(await PurchaseSession(doctorCustomer, doctorRef)), doctorRef, paidAt);
         var mail = Assert.Single(_app.Mails(doctorEmail));
         Assert.StartsWith("Payment Confirmed & Enrollment Successful", mail.Subject);
         Assert.Contains("Dear <b>Meera Nair</b>", mail.Raw);
+        Assert.Contains("Service Validity:</b> 2026-06-15 to 2027-06-14", mail.Raw);
     }
 
     [Fact]
