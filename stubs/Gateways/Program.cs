@@ -85,8 +85,9 @@ app.MapPost(config["PaySecure:SessionPath"]!, async (HttpRequest request) =>
     var customerId = body?["customerId"]?.GetValue<string>();
     if (string.IsNullOrWhiteSpace(customerId)) return Results.BadRequest(new { message = "customerId is required." });
     var sessionId = NewId("ses_");
-    sessions[sessionId] = NewId("pur_");
-    purchases[sessions[sessionId]] = (body!["merchantRef"]?.GetValue<string>(), "created");
+    var purchaseId = NewId("pur_");
+    sessions[sessionId] = purchaseId;
+    purchases[purchaseId] = (body!["merchantRef"]?.GetValue<string>(), "created");
     var now = Now();
     return Results.Json(new
     {
@@ -113,7 +114,7 @@ app.MapGet("/api/v1/purchases/{id}/", (HttpRequest request, string id) =>
 app.MapPost("/checkout/{sessionId}", (string sessionId) =>
 {
     if (!sessions.TryGetValue(sessionId, out var purchaseId)) return Results.NotFound(new { message = "Session not found." });
-    purchases[purchaseId] = (purchases[purchaseId].MerchantRef, "paid");
+    purchases[purchaseId] = purchases[purchaseId] with { Status = "paid" };
     return Results.Json(new { purchaseId, status = "paid" });
 });
 
