@@ -1,4 +1,3 @@
-using System.Text.Json.Serialization;
 using DinkToPdf;
 using DinkToPdf.Contracts;
 using DotNetEnv;
@@ -9,7 +8,7 @@ internal class Program
     {
         // Load the .env file before the builder is created so its values are already environment
         // variables when configuration reads them.
-        DotNetEnv.Env.Load();
+        Env.Load();
 
         var builder = WebApplication.CreateBuilder(args);
 

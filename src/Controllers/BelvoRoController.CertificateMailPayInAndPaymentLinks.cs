@@ -13,7 +13,6 @@ using System.Net;
 using System.Net.Mail;
 using System.Text;
 using System.Text.Json;
-using static System.Net.WebRequestMethods;
 
 namespace BelvoRo.Controllers
 {
@@ -60,7 +59,7 @@ namespace BelvoRo.Controllers
 
             var pdf = _pdfService.GeneratePolicyPdf(pdfData);
 
-            string subject = $"Dorsabex - BelvoRo";
+            string subject = "Dorsabex - BelvoRo";
 
             string body = $@"
                 <html>
@@ -94,7 +93,7 @@ or call <b>0000-0000000</b>.
 
 
             await
-                sendEmail1(EmailId, body,subject, pdf);
+                sendEmailWithPdf(EmailId, body,subject, pdf);
         }
         private async Task UpdateCertificateDatesAsync(
            string txnId,
@@ -134,7 +133,7 @@ or call <b>0000-0000000</b>.
 
                     // Set headers
                            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
-                                $"Bearer",
+                                "Bearer",
                                  _configuration["MyConfig:PaySecureToken"]
                             );
 

@@ -34,8 +34,7 @@ namespace BelvoRo.Controllers
                         await con.OpenAsync();
                         using (var reader = await cmd.ExecuteReaderAsync())
                         {
-                            var hasRow = await reader.ReadAsync();
-                            if (hasRow)
+                            if (await reader.ReadAsync())
                             {
                                 response.TotalCustomersCount = Convert.ToInt32(reader["TotalCustomersCount"]);
                                 response.SuccessPaymentCount = Convert.ToInt32(reader["SuccessPaymentCount"]);
@@ -70,8 +69,7 @@ namespace BelvoRo.Controllers
                         await con.OpenAsync();
                         using (var reader = await cmd.ExecuteReaderAsync())
                         {
-                            var hasRow = await reader.ReadAsync();
-                            if (hasRow)
+                            if (await reader.ReadAsync())
                             {
                                 response.Jan = Convert.ToInt32(reader["Jan"]);
                                 response.Feb = Convert.ToInt32(reader["Feb"]);
@@ -181,7 +179,7 @@ namespace BelvoRo.Controllers
                 message = "Invalid username or password"
             });
         }
-        private async Task<string> sendEmail1(string email, string body, string subject, byte[] pdfBytes)
+        private async Task<string> sendEmailWithPdf(string email, string body, string subject, byte[] pdfBytes)
         {
             try
             {
@@ -243,11 +241,11 @@ namespace BelvoRo.Controllers
             {
                 using MailMessage mail = new MailMessage();
                 mail.To.Add(customerEmail);
-                mail.From = new MailAddress("notification@mailer.example", "Notification Service", System.Text.Encoding.UTF8);
+                mail.From = new MailAddress("notification@mailer.example", "Notification Service", Encoding.UTF8);
                 mail.Subject = subject;
-                mail.SubjectEncoding = System.Text.Encoding.UTF8;
+                mail.SubjectEncoding = Encoding.UTF8;
                 mail.Body = body;
-                mail.BodyEncoding = System.Text.Encoding.UTF8;
+                mail.BodyEncoding = Encoding.UTF8;
                 mail.IsBodyHtml = true;
                 mail.Priority = MailPriority.High;
 

@@ -3,8 +3,6 @@ using BelvoRo.Models;
 using static BelvoRo.Models.Registration;
 using static BelvoRo.Models.Response;
 using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json.Linq;
@@ -16,17 +14,12 @@ using System.Net.Mail;
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using msgResponse = Microsoft.SqlServer.Server;
-using responseObj = BelvoRo.Models.Response.PaySecureCustomerResponse;
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.StaticFiles;
 using System.Net.Http.Json;
 using System.Data.Common;
 using System.Data.SqlClient;
-using Newtonsoft.Json.Bson;
 using System.Security.Cryptography;
-using System.Net.Sockets;
-using System.Net.NetworkInformation;
 namespace BelvoRo.Controllers
 {
     public partial class BelvoRoController : ControllerBase
@@ -221,10 +214,7 @@ namespace BelvoRo.Controllers
 
                         await connection.OpenAsync();
 
-                        object scalarResult =
-                            await command.ExecuteScalarAsync();
-
-                        result = Convert.ToInt32(scalarResult);
+                        result = Convert.ToInt32(await command.ExecuteScalarAsync());
                     }
                 }
 
@@ -456,7 +446,7 @@ namespace BelvoRo.Controllers
                     client.DefaultRequestHeaders.Add("Accept", "*/*");
                     client.DefaultRequestHeaders.Add("BrandId", _configuration["MyConfig:PaySecureBrandId"]);
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _configuration["MyConfig:PaySecureToken"]);
-                    var jsonContent = System.Text.Json.JsonSerializer.Serialize(request);
+                    var jsonContent = JsonSerializer.Serialize(request);
                     var stringContent = new StringContent(jsonContent);
                     stringContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
 
@@ -464,7 +454,7 @@ namespace BelvoRo.Controllers
                     string result = await response.Content.ReadAsStringAsync();
                     if (response.IsSuccessStatusCode)
                     {
-                        responseObj = System.Text.Json.JsonSerializer.Deserialize<PurchaseSessionResponse>(result, new System.Text.Json.JsonSerializerOptions
+                        responseObj = JsonSerializer.Deserialize<PurchaseSessionResponse>(result, new JsonSerializerOptions
                         {
                             PropertyNameCaseInsensitive = true
                         });
@@ -670,7 +660,7 @@ WHERE TxnId = @TxnId";
                         {
                             if (!string.IsNullOrWhiteSpace(userId))
                             {
-                                var paidStatus =
+                                var paidTimestamp =
                                     request.Message.Status_History?
                                         .FirstOrDefault(x =>
                                             "paid".Equals(
@@ -678,11 +668,11 @@ WHERE TxnId = @TxnId";
                                                 StringComparison.OrdinalIgnoreCase))
                                         ?.Timestamp;
 
-                                if (paidStatus.HasValue)
+                                if (paidTimestamp.HasValue)
                                 {
                                     var startDate =
                                         DateTimeOffset.FromUnixTimeSeconds(
-                                            paidStatus.Value
+                                            paidTimestamp.Value
                                         ).Date;
 
                                     var endDate =

@@ -126,8 +126,7 @@ namespace BelvoRo.Controllers
                 await conn.OpenAsync();
                 await cmd.ExecuteNonQueryAsync();
 
-                var rowsUpdatedValue = rowsUpdatedParameter.Value;
-                var rowsUpdated = rowsUpdatedValue == DBNull.Value ? 0 : Convert.ToInt32(rowsUpdatedValue);
+                var rowsUpdated = rowsUpdatedParameter.Value == DBNull.Value ? 0 : Convert.ToInt32(rowsUpdatedParameter.Value);
 
                 if (rowsUpdated == 0)
                 {
@@ -342,7 +341,7 @@ namespace BelvoRo.Controllers
                 using (var con = new SqlConnection(_configuration.GetConnectionString("Connection")))
                 using (var cmd = new SqlCommand("dbo.usp_BulkUploadPolicyHolders", con))
                 {
-                    cmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandTimeout = 600;
                     cmd.Parameters.Add("@RowsJson", SqlDbType.NVarChar, -1).Value = rowsJson;
                     await con.OpenAsync();
@@ -572,7 +571,7 @@ namespace BelvoRo.Controllers
                 using (var con = new SqlConnection(_configuration.GetConnectionString("Connection")))
                 using (var cmd = new SqlCommand("dbo.usp_BulkUploadPolicyHolders", con))
                 {
-                    cmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    cmd.CommandType = CommandType.StoredProcedure;
                     cmd.CommandTimeout = 600;
                     cmd.Parameters.Add("@RowsJson", SqlDbType.NVarChar, -1).Value = rowsJson;
                     await con.OpenAsync();
@@ -681,7 +680,7 @@ namespace BelvoRo.Controllers
             using (var conn = new SqlConnection(_configuration.GetConnectionString("Connection")))
             using (var cmd = new SqlCommand("USP_UpdateCertificateDatesUserId", conn))
             {
-                cmd.CommandType = System.Data.CommandType.StoredProcedure;
+                cmd.CommandType = CommandType.StoredProcedure;
 
                 cmd.Parameters.Add("@UserId", SqlDbType.NVarChar, 500).Value = userId;
                 cmd.Parameters.Add("@CertificateStartDate", SqlDbType.Date).Value = startDate.Date;

@@ -18,7 +18,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace BelvoRo.Controllers
 {
-    [Microsoft.AspNetCore.Mvc.Route("api/[controller]")]
+    [Route("api/[controller]")]
     [ApiController]
     
     public partial class BelvoRoController : ControllerBase
@@ -258,12 +258,10 @@ namespace BelvoRo.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Mvc.Route("PaymentFailure")]
+        [Route("PaymentFailure")]
         [EnableCors("AllowAll")]
         public IActionResult PaymentFailure([FromForm] PaymentGatewayResponseFailure pgResponse)
         {
-            string pdfUrl = null;
-
             if (!IsEasebuzzResponseHashValid())
             {
                 return BadRequest("Payment response hash does not match.");
@@ -271,7 +269,7 @@ namespace BelvoRo.Controllers
 
             try
             {
-                pdfUrl = this.SavePaymentFailureData(pgResponse);
+                this.SavePaymentFailureData(pgResponse);
             }
             catch (Exception ex)
             {
@@ -282,7 +280,7 @@ namespace BelvoRo.Controllers
         }
 
         [HttpPost]
-        [Microsoft.AspNetCore.Mvc.Route("PaymentSuccess")]
+        [Route("PaymentSuccess")]
         [EnableCors("AllowAll")]
         public async Task<IActionResult> PaymentSuccess([FromForm] PaymentGatewayResponse pgResponse)
         {
@@ -318,7 +316,7 @@ namespace BelvoRo.Controllers
         }
 
 
-        private string SavePaymentFailureData(PaymentGatewayResponseFailure pgResponse)
+        private void SavePaymentFailureData(PaymentGatewayResponseFailure pgResponse)
         {
             if (string.IsNullOrEmpty(pgResponse.txnid))
             {
@@ -326,7 +324,6 @@ namespace BelvoRo.Controllers
             }
 
             string connStr = _configuration.GetConnectionString("Connection");
-            string certificateUrl = null;
 
             using (SqlConnection conn = new SqlConnection(connStr))
             {
@@ -334,17 +331,15 @@ namespace BelvoRo.Controllers
 
                 using (SqlCommand cmd = new SqlCommand("sp_UpdatePaymentFailure", conn))
                 {
-                    cmd.CommandType = System.Data.CommandType.StoredProcedure;
+                    cmd.CommandType = CommandType.StoredProcedure;
 
-                    cmd.Parameters.AddWithValue("@TxnId", pgResponse.txnid);   // ✅ KEY
+                    cmd.Parameters.AddWithValue("@TxnId", pgResponse.txnid);
                     cmd.Parameters.AddWithValue("@PaymentStatus", (object)pgResponse.status ?? DBNull.Value);
                     cmd.Parameters.AddWithValue("@PaymentResponse", (object)pgResponse.error_Message ?? DBNull.Value);
 
                     cmd.ExecuteNonQuery();
                 }
             }
-
-            return certificateUrl;
         }
 
         private UserPaymentDetails SavePaymentData(PaymentGatewayResponse pgResponse)
@@ -365,14 +360,9 @@ namespace BelvoRo.Controllers
 
                 if (!string.IsNullOrWhiteSpace(pgResponse.addedon))
                 {
-                    DateTime parsedDate;
-
-                    bool isValidDate =
-                        DateTime.TryParse(
+                    if (DateTime.TryParse(
                             pgResponse.addedon,
-                            out parsedDate);
-
-                    if (isValidDate)
+                            out DateTime parsedDate))
                     {
                         certificateStartDate =
                             parsedDate.Date;

@@ -195,7 +195,7 @@ namespace BelvoRo.Models
 
         public class PolicyHolderPdfModel
         {
-            // 👤 Customer Details
+            // Customer Details
             public string Name { get; set; }
             /// <summary>
             /// The dates here are already strings, so whatever format they were given is printed as
